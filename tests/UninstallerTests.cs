@@ -19,12 +19,51 @@ namespace ObvoVik.Exchange.TransportAgentManager.Tests
         private const string KeySetup2007 = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Exchange\v8.0\Setup";
         private const string KeySetup2010 = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\ExchangeServer\v14\Setup";
         private const string KeySetup2013To2019 = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\ExchangeServer\v15\Setup";
+        private const string TransportRuleAgent = @"Transport Rule Agent";
+        private const string RoutingAgent = @"ObvoVik for Exchange Servers Routing Agent";
+        private const string SmtpAgent = @"ObvoVik for Exchange Servers SMTP Agent";
 
         private readonly string _server = Directory.CreateTempSubdirectory().FullName;
 
         public void Dispose()
         {
             Directory.Delete(_server, true);
+        }
+
+        private static string Metadata(string key)
+        {
+            return typeof(UninstallerTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == key).Value;
+        }
+
+        private string AgentsConfig
+        {
+            get { return Path.Combine(_server, @"TransportRoles", @"Shared", @"agents.config"); }
+        }
+
+        private bool LibraryRegistered
+        {
+            get { return Directory.Exists(Path.Combine(_server, @"registry", @"ClassesRoot", @"clsid", @"{07d6f8e1-397b-4045-934d-8998a4b8cf01}")); }
+        }
+
+        private string[] Agents()
+        {
+            return XDocument.Load(AgentsConfig).Descendants(@"agent").Select(a => (string)a.Attribute(@"name")).ToArray();
+        }
+
+        /// <summary>
+        /// The sample Exchange 2016 server in stubs/, with the program's working folder holding
+        /// the \regsvr32.exe that Mono looks for (see the README).
+        /// </summary>
+        private void CopyServer()
+        {
+            var sample = Path.Combine(Metadata(@"Stubs"), @"exchange2016");
+            foreach (var file in Directory.GetFiles(sample, @"*", SearchOption.AllDirectories))
+            {
+                var copy = Path.Combine(_server, Path.GetRelativePath(sample, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+            File.CreateSymbolicLink(Path.Combine(_server, @"\regsvr32.exe"), Path.Combine(Metadata(@"Stubs"), @"regsvr32.exe"));
         }
 
         /// <summary>
@@ -52,14 +91,14 @@ namespace ObvoVik.Exchange.TransportAgentManager.Tests
 
         private (int ExitCode, string Output) Run(params string[] args)
         {
-            var program = typeof(UninstallerTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == @"Program").Value;
             var start = new ProcessStartInfo(@"mono") { RedirectStandardOutput = true, WorkingDirectory = _server };
-            start.ArgumentList.Add(program);
+            start.ArgumentList.Add(Metadata(@"Program"));
             foreach (var arg in args)
             {
                 start.ArgumentList.Add(arg);
             }
             start.Environment[@"MONO_REGISTRY_PATH"] = Path.Combine(_server, @"registry");
+            start.Environment[@"ExchangeInstallPath"] = _server;
             using var process = Process.Start(start);
             var output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
@@ -116,6 +155,58 @@ namespace ObvoVik.Exchange.TransportAgentManager.Tests
             Assert.Contains(@"version detected = v2016 (15.1.2507.6)", Run(@"Uninstall").Output);
             SetVersion(KeySetup2013To2019, 15, 2);
             Assert.Contains(@"version detected = v2019 (15.2.2507.6)", Run(@"Uninstall").Output);
+        }
+
+        [Fact]
+        public void UninstallRemovesBothAgentsAndTheLibrary()
+        {
+            CopyServer();
+            var run = Run(@"Uninstall");
+            Assert.Equal(0, run.ExitCode);
+            Assert.Equal(new[] { TransportRuleAgent }, Agents());
+            Assert.False(LibraryRegistered);
+            Assert.Contains(@"Sending stop to MSExchangeTransport", run.Output);
+            Assert.Contains(@"Sending start to MSExchangeTransport", run.Output);
+        }
+
+        [Fact]
+        public void UninstallRoutingKeepsTheLibraryForAnEnabledSmtpAgent()
+        {
+            CopyServer();
+            Assert.Equal(0, Run(@"UninstallRouting").ExitCode);
+            Assert.Equal(new[] { TransportRuleAgent, SmtpAgent }, Agents());
+            Assert.True(LibraryRegistered);
+        }
+
+        [Fact]
+        public void UninstallSmtpKeepsTheLibraryForAnEnabledRoutingAgentAndNeeds2013()
+        {
+            CopyServer();
+            Directory.Delete(Path.Combine(_server, @"registry", @"LocalMachine", @"software", @"microsoft", @"exchangeserver", @"v15"), true);
+            SetVersion(KeySetup2010, 14, 3);
+            var v2010 = Run(@"UninstallSMTP");
+            Assert.Equal(1, v2010.ExitCode);
+            Assert.Contains(@"Incompatible command", v2010.Output);
+            Assert.Equal(new[] { TransportRuleAgent, RoutingAgent, SmtpAgent }, Agents());
+            Assert.True(LibraryRegistered);
+
+            SetVersion(KeySetup2013To2019, 15, 1);
+            Assert.Equal(0, Run(@"UninstallSMTP").ExitCode);
+            Assert.Equal(new[] { TransportRuleAgent, RoutingAgent }, Agents());
+            Assert.True(LibraryRegistered);
+        }
+
+        [Fact]
+        public void DisabledAgentCountsAsNotInstalled()
+        {
+            CopyServer();
+            var agentsConfig = XDocument.Load(AgentsConfig);
+            agentsConfig.Descendants(@"agent").Single(a => (string)a.Attribute(@"name") == RoutingAgent).SetAttributeValue(@"enabled", @"false");
+            agentsConfig.Save(AgentsConfig);
+            var run = Run(@"UninstallRouting");
+            Assert.Equal(0, run.ExitCode);
+            Assert.Equal(new[] { TransportRuleAgent, RoutingAgent, SmtpAgent }, Agents());
+            Assert.DoesNotContain(@"Sending stop", run.Output);
         }
     }
 }
