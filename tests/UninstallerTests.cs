@@ -9,8 +9,8 @@ using Xunit;
 namespace ObvoVik.Exchange.TransportAgentManager.Tests
 {
     /// <summary>
-    /// Each test starts the built program under mono against a registry of its own, which it
-    /// writes in Mono's file format into a temp folder.
+    /// Each test starts the built program under mono in a temp folder of its own, against a
+    /// registry that it writes there in Mono's file format or a copy of the sample server.
     /// </summary>
     public class UninstallerTests : IDisposable
     {
@@ -71,8 +71,7 @@ namespace ObvoVik.Exchange.TransportAgentManager.Tests
         /// </summary>
         private void SetValue(string key, string name, object value)
         {
-            var hive = key.StartsWith(@"HKEY_CLASSES_ROOT\") ? @"ClassesRoot" : @"LocalMachine";
-            var folder = Path.Combine(_server, @"registry", hive, key.Substring(key.IndexOf('\\') + 1).ToLowerInvariant().Replace('\\', '/'));
+            var folder = Path.Combine(_server, @"registry", @"LocalMachine", key.Substring(@"HKEY_LOCAL_MACHINE\".Length).ToLowerInvariant().Replace('\\', '/'));
             var file = Path.Combine(folder, @"values.xml");
             Directory.CreateDirectory(folder);
             var values = File.Exists(file) ? XDocument.Load(file) : new XDocument(new XElement(@"values"));
