@@ -398,14 +398,16 @@ namespace ObvoVik.Exchange.TransportAgentManager
                     CreateNoWindow = true
                 };
 
-                var proceso = new Process {StartInfo = procStartInfo};
-                result = proceso.Start();
-
-                // Obtener salida
-                var traceData = proceso.StandardOutput.ReadToEnd();
-                if (traceData.Length != 0)
+                using (var proceso = new Process {StartInfo = procStartInfo})
                 {
-                    TraceLog.WriteInConsole(@"> Output: " + traceData);
+                    result = proceso.Start();
+
+                    // Obtener salida
+                    var traceData = proceso.StandardOutput.ReadToEnd();
+                    if (traceData.Length != 0)
+                    {
+                        TraceLog.WriteInConsole(@"> Output: " + traceData);
+                    }
                 }
             }
             catch (Exception ex)
@@ -480,6 +482,10 @@ namespace ObvoVik.Exchange.TransportAgentManager
             catch (Exception ex)
             {
                 TraceLog.WriteInConsole(@">> Exception in function ReiniciarServicio = " + ex.Message);
+            }
+            finally
+            {
+                serviceController.Dispose();
             }
         }
 
@@ -694,32 +700,33 @@ namespace ObvoVik.Exchange.TransportAgentManager
                         TraceLog.WriteInConsole(@"Command = " + comando);
                         try
                         {
-                            var pipeLine = runspace.CreatePipeline();
-                            pipeLine.Commands.Add(powershellCmd);
-                            // results is overwritten on each pass, so only the last command's
-                            // output reaches the caller.
-                            results = pipeLine.Invoke(comando);
-
-                            // Easy way to detect error messages
-                            var errorList = pipeLine.Error;
-                            if (errorList != null && errorList.Count > 0)
+                            using (var pipeLine = runspace.CreatePipeline())
                             {
-                                TraceLog.WriteInConsole(@"Error count: " + errorList.Count);
-                                // Only the first error record and the first output object are
-                                // logged.
-                                TraceLog.WriteInConsole(errorList.Read().ToString());
+                                pipeLine.Commands.Add(powershellCmd);
+                                // results is overwritten on each pass, so only the last command's
+                                // output reaches the caller.
+                                results = pipeLine.Invoke(comando);
 
-                                result = false;
-                            }
+                                // Easy way to detect error messages
+                                var errorList = pipeLine.Error;
+                                if (errorList != null && errorList.Count > 0)
+                                {
+                                    TraceLog.WriteInConsole(@"Error count: " + errorList.Count);
+                                    // Only the first error record and the first output object are
+                                    // logged.
+                                    TraceLog.WriteInConsole(errorList.Read().ToString());
 
-                            // To result (not generic speaking)
-                            var outputList = pipeLine.Output;
-                            if (outputList != null && outputList.Count > 0)
-                            {
-                                TraceLog.WriteInConsole(@"Output count: " + outputList.Count);
-                                TraceLog.WriteInConsole((outputList.Read()).ToString());
+                                    result = false;
+                                }
+
+                                // To result (not generic speaking)
+                                var outputList = pipeLine.Output;
+                                if (outputList != null && outputList.Count > 0)
+                                {
+                                    TraceLog.WriteInConsole(@"Output count: " + outputList.Count);
+                                    TraceLog.WriteInConsole((outputList.Read()).ToString());
+                                }
                             }
-                            pipeLine.Dispose();
                         }
                         catch (Exception ex)
                         {

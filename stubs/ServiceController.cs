@@ -21,7 +21,7 @@ namespace System.ServiceProcess
         Paused = 7
     }
 
-    public class ServiceController
+    public class ServiceController : IDisposable
     {
         private const string KeyServices = @"SYSTEM\CurrentControlSet\Services\";
 
@@ -64,6 +64,13 @@ namespace System.ServiceProcess
             {
                 throw new TimeoutException(@"Time out has expired and the operation has not been completed.");
             }
+        }
+
+        /// <summary>
+        /// The state lives in this process, so there is no handle to release.
+        /// </summary>
+        public void Dispose()
+        {
         }
 
         private void CheckServiceExists()
