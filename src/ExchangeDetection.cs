@@ -55,8 +55,8 @@ namespace ObvoVik.Exchange.TransportAgentManager
             {
                 // A missing value yields the -1 default, so only an admin version of exactly 65
                 // counts as this release.
-                var key = (int)Registry.GetValue(KeyExchangeSetup2003, ValueExchangeServerAdminVersion, -1);
-                if (key == 65)
+                var adminVersion = (int)Registry.GetValue(KeyExchangeSetup2003, ValueExchangeServerAdminVersion, -1);
+                if (adminVersion == 65)
                 {
                     isVersion = true;
                     versionNumber = @"6.5";
@@ -66,10 +66,10 @@ namespace ObvoVik.Exchange.TransportAgentManager
                     {
                         // CurrentBuild packs two numbers: the low 16 bits come first in the
                         // string, the high bits last. For 0x00020EB8 this gives "6.5.3768.2".
-                        var bbBBBB = build & 0xFFFF;
-                        var bb = build >> 16;
+                        var buildLow = build & 0xFFFF;
+                        var buildHigh = build >> 16;
 
-                        versionNumber = @"6.5." + bbBBBB + @"." + bb;
+                        versionNumber = @"6.5." + buildLow + @"." + buildHigh;
                     }
                 }
             }

@@ -68,7 +68,7 @@ namespace ObvoVik.Exchange.TransportAgentManager
         private const string Powershell2010 = @"Microsoft.Exchange.Management.PowerShell.E2010";
 
         // Service control parameters
-        private const string ExchangeTranporte64Service = @"MSExchangeTransport";
+        private const string ExchangeTransportService = @"MSExchangeTransport";
         
         // Detect if Exchange is installed
         private const string KeyExchangeMsexchangetransport = Hklm + @"SYSTEM\CurrentControlSet\Services\MSExchangeTransport";
@@ -199,15 +199,15 @@ namespace ObvoVik.Exchange.TransportAgentManager
         /// </summary>
         private static bool UninstallRouting()
         {
-            var smtpprotectionInstalled = false;
+            var smtpProtectionInstalled = false;
             if (_exchangeVersion >= ExchangeVersion.v2013)
             {
-                smtpprotectionInstalled = EstaProteccionInstalada(false);
+                smtpProtectionInstalled = EstaProteccionInstalada(false);
             }
 
             var resultado = true;
             // An unregister failure is kept in resultado but does not stop the shell uninstall.
-            if (EstaRegistradoTransporte() && !smtpprotectionInstalled)
+            if (EstaRegistradoTransporte() && !smtpProtectionInstalled)
             {
                 // Remove Transport to register list
                 resultado = RegistrarDll(GetPathTransporteRegistro(), false);
@@ -226,7 +226,7 @@ namespace ObvoVik.Exchange.TransportAgentManager
                 // agent unloads. A restart failure is logged but does not change the result.
                 if (commandResult)
                 {
-                    ReiniciarServicio(ExchangeTranporte64Service);
+                    ReiniciarServicio(ExchangeTransportService);
                 }
             }
 
@@ -239,10 +239,10 @@ namespace ObvoVik.Exchange.TransportAgentManager
         /// </summary>
         private static bool UninstallSmtp()
         {
-            bool smtpprotectionInstalled;
+            bool smtpProtectionInstalled;
             if (_exchangeVersion >= ExchangeVersion.v2013)
             {
-                smtpprotectionInstalled = EstaProteccionInstalada(false);
+                smtpProtectionInstalled = EstaProteccionInstalada(false);
             }
             else
             {
@@ -251,18 +251,18 @@ namespace ObvoVik.Exchange.TransportAgentManager
             }
 
             var registered = EstaRegistradoTransporte(); 
-            var routingprotectionInstalled = EstaProteccionInstalada(true);
+            var routingProtectionInstalled = EstaProteccionInstalada(true);
             var resultado = true;
             // The library stays registered while the routing agent is still enabled, because it
             // still needs it.
-            if (registered && !routingprotectionInstalled)
+            if (registered && !routingProtectionInstalled)
             {
                 // Remove Transport to register list
                 resultado = RegistrarDll(GetPathTransporteRegistro(), false);
             }
 
             var commandList = new StringCollection();
-            if (smtpprotectionInstalled)
+            if (smtpProtectionInstalled)
             {
                 string comando;
                 GetCommandDesinstalar(out comando, false);
@@ -272,7 +272,7 @@ namespace ObvoVik.Exchange.TransportAgentManager
 
                 if (commandResult)
                 {
-                    ReiniciarServicio(ExchangeTranporte64Service);
+                    ReiniciarServicio(ExchangeTransportService);
                 }
             }
 
@@ -282,10 +282,10 @@ namespace ObvoVik.Exchange.TransportAgentManager
         private static bool Uninstall()
         {
             // Check if smtp agent is installed
-            var smtpprotectionInstalled = false;
+            var smtpProtectionInstalled = false;
             if (_exchangeVersion >= ExchangeVersion.v2013)
             {
-                smtpprotectionInstalled = EstaProteccionInstalada(false);
+                smtpProtectionInstalled = EstaProteccionInstalada(false);
             }
 
             // Here the library is unregistered whenever it is registered, because both agents are
@@ -316,7 +316,7 @@ namespace ObvoVik.Exchange.TransportAgentManager
                 commandList.Add(comando);
             }
 
-            if (smtpprotectionInstalled)
+            if (smtpProtectionInstalled)
             {
                 // This command is to be executed in mailbox servers
                 // The uninstall(=remove?) commands are no working. An exception is thrown and the application show a warning message.
@@ -328,14 +328,14 @@ namespace ObvoVik.Exchange.TransportAgentManager
             }
 
             // Execute commands
-            if (routingProtectionInstalled | smtpprotectionInstalled)
+            if (routingProtectionInstalled | smtpProtectionInstalled)
             {
                 var commandResult = EjecutarComandosExchange(commandList);
                 resultado &= commandResult;
 
                 if (commandResult)
                 {
-                    ReiniciarServicio(ExchangeTranporte64Service);
+                    ReiniciarServicio(ExchangeTransportService);
                 }
             }
 
