@@ -4,8 +4,8 @@ using Microsoft.Win32;
 namespace ObvoVik.Exchange.TransportAgentManager
 {
     /// <summary>
-    /// Declaration order matters: Main and UninstallRouting/UninstallSmtp/Uninstall compare
-    /// versions with &gt;= and &lt;, so new members must stay in release order.
+    /// Declaration order matters: UninstallRouting/UninstallSmtp/Uninstall and
+    /// EjecutarComandosExchange compare versions with &gt;=, so new members must stay in release order.
     /// </summary>
     internal enum ExchangeVersion
     {

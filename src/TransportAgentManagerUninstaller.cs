@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Diagnostics;
-using System.IO;
 using System.ServiceProcess;
 using System.Threading;
 using System.Management.Automation;
@@ -511,8 +510,6 @@ namespace ObvoVik.Exchange.TransportAgentManager
                 command += TransportSmtpAgent;
             }
             command += @""" -confirm:$false";
-
-            return;
         }
 
         /// <summary>
@@ -603,7 +600,7 @@ namespace ObvoVik.Exchange.TransportAgentManager
             var installed = false;
 
             // Check routing protection
-            String comando;
+            string comando;
             GetCommandEstadoAgente(out comando, routing);
 
             // Execute
@@ -724,7 +721,7 @@ namespace ObvoVik.Exchange.TransportAgentManager
                                 if (outputList != null && outputList.Count > 0)
                                 {
                                     TraceLog.WriteInConsole(@"Output count: " + outputList.Count);
-                                    TraceLog.WriteInConsole((outputList.Read()).ToString());
+                                    TraceLog.WriteInConsole(outputList.Read().ToString());
                                 }
                             }
                         }
